@@ -4,8 +4,6 @@ using TelroDor.Models;
 using TelroDor.Views;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
-using Plugin.Permissions;
-using Plugin.Permissions.Abstractions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,7 +13,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using Xamarin.Forms;
-using static Plugin.Permissions.Abstractions.PermissionStatus;
 
 namespace TelroDor.ViewModels
 {

@@ -2,7 +2,6 @@ using TelroDor.Extensions;
 using Xamarin.Forms;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
-using Plugin.BLE.Abstractions.Extensions;
 using Device = Xamarin.Forms.Device;
 using Acr.UserDialogs;
 

@@ -23,6 +23,8 @@ namespace TelroDor.Views
             MyPicker.Items.Add("Small");
             MyPicker.Items.Add("Middle");
             MyPicker.Items.Add("Large");
+            foreach (var waveform in vm.WaveformNums)
+                WavePicker.Items.Add(waveform);
         }
 
         protected override void OnAppearing()

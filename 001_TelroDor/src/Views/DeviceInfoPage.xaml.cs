@@ -6,9 +6,7 @@ using Xamarin.Forms.Xaml;
 using TelroDor.ViewModels;
 using TelroDor.Views;
 using Plugin.BLE.Abstractions.Contracts;
-using TelroDor.Serialports;
 using TelroDor.Extensions;
-using Plugin.Permissions.Abstractions;
 using Acr.UserDialogs;
 
 namespace TelroDor.Views

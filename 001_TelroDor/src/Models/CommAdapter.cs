@@ -1,0 +1,59 @@
+using System.Text;
+
+namespace TelroDor.Models
+{
+    /// <summary>
+    /// A data link to a remote peer (UDP or TCP) that reports received data and errors by events.
+    /// </summary>
+    public abstract class CommAdapter
+    {
+        /// <summary>
+        /// Received data; data holds exactly count bytes, and is empty when the peer closed the link.
+        /// </summary>
+        public delegate void DataReceivedHandler(CommAdapter sender, byte[] data, int count);
+
+        /// <summary>
+        /// A failure of the link.
+        /// </summary>
+        public delegate void CommAdapterErrorHandler(CommAdapter sender, string errInfo);
+
+        public event DataReceivedHandler DataReceived;
+
+        public event CommAdapterErrorHandler CommAdapterError;
+
+        public abstract bool Open();
+
+        public abstract void Close();
+
+        public abstract bool IsOpened();
+
+        /// <summary>
+        /// Sends the text as UTF-8.
+        /// </summary>
+        public void WriteData(string text)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(text ?? "");
+            this.WriteData(data, 0, data.Length);
+        }
+
+        public abstract void WriteData(byte[] data, int offset, int count);
+
+        /// <summary>
+        /// Raises DataReceived with a copy of exactly count bytes.
+        /// </summary>
+        protected void OnDataReceived(byte[] buffer, int count)
+        {
+            byte[] data = new byte[count];
+            if (count > 0)
+            {
+                System.Array.Copy(buffer, data, count);
+            }
+            this.DataReceived?.Invoke(this, data, count);
+        }
+
+        protected void OnCommAdapterError(string errInfo)
+        {
+            this.CommAdapterError?.Invoke(this, errInfo);
+        }
+    }
+}
