@@ -239,8 +239,18 @@ namespace TelroDor.Phone
             }
             if (element is View view && !(element is Button) && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
                 line = Number(view, "tap") + "(tap) " + line;
+            if (element is StackLayout row && row.Orientation == StackOrientation.Horizontal)
+            {
+                // A row prints on one line, as it shows on the phone.
+                var cells = new StringBuilder();
+                foreach (var child in row.Children)
+                    Walk(child, 0, cells);
+                line = (line ?? "") + cells.ToString().Trim().Replace("\n", " | ");
+            }
             if (line != null)
                 text.Append(indent + line + "\n");
+            if (element is StackLayout done && done.Orientation == StackOrientation.Horizontal)
+                return;
             foreach (var child in ((IElementController)element).LogicalChildren)
                 Walk(child, line == null ? depth : depth + 1, text);
         }
