@@ -231,28 +231,37 @@ namespace TelroDor.Phone
                 case ListView list:
                     text.Append(indent + Number(list, "List") + "List (pull to refresh)\n");
                     foreach (var cell in list.TemplatedItems.OfType<ViewCell>())
-                    {
-                        text.Append(indent + "  " + Number(cell, "row") + "row:\n");
-                        Walk(cell.View, depth + 2, text);
-                    }
+                        text.Append(indent + "  " + Number(cell, "row") + "row: " + Inline(cell.View) + "\n");
                     return;
             }
-            if (element is View view && !(element is Button) && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
-                line = Number(view, "tap") + "(tap) " + line;
-            if (element is StackLayout row && row.Orientation == StackOrientation.Horizontal)
+            bool tappable = element is View view && !(element is Button) && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
+            if (tappable)
+                line = Number(element, "tap") + "(tap) " + line;
+            if ((element is StackLayout row && row.Orientation == StackOrientation.Horizontal) || (tappable && element is Layout))
             {
-                // A row prints on one line, as it shows on the phone.
-                var cells = new StringBuilder();
-                foreach (var child in row.Children)
-                    Walk(child, 0, cells);
-                line = (line ?? "") + cells.ToString().Trim().Replace("\n", " | ");
+                // A row, or an area tapped as a whole, prints on one line.
+                text.Append(indent + line + Inline(element) + "\n");
+                return;
             }
             if (line != null)
                 text.Append(indent + line + "\n");
-            if (element is StackLayout done && done.Orientation == StackOrientation.Horizontal)
-                return;
             foreach (var child in ((IElementController)element).LogicalChildren)
                 Walk(child, line == null ? depth : depth + 1, text);
+        }
+
+        private static string Inline(Element element)
+        {
+            var cells = new StringBuilder();
+            if (element is Layout)
+            {
+                foreach (var child in ((IElementController)element).LogicalChildren)
+                    Walk(child, 0, cells);
+            }
+            else
+            {
+                Walk(element, 0, cells);
+            }
+            return cells.ToString().Trim().Replace("\n", " | ");
         }
 
         private static string Source(ImageSource source)

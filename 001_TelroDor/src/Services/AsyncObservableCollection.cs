@@ -18,6 +18,15 @@ namespace TelroDor.Services
             this.raiseOnCallingThread = raiseOnCallingThread;
         }
 
+        /// <summary>
+        /// Bindings to one item (TemValues[2]) listen for that item's name, not "Item[]".
+        /// </summary>
+        protected override void SetItem(int index, T item)
+        {
+            base.SetItem(index, item);
+            OnPropertyChanged(new PropertyChangedEventArgs("Item[" + index + "]"));
+        }
+
         protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
         {
             if (raiseOnCallingThread)
