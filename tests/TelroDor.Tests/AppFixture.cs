@@ -69,12 +69,12 @@ namespace TelroDor.Tests
         }
 
         /// <summary>
-        /// Touches the first numbered element of the given kind at or after the first line that
-        /// shows near.
+        /// Touches the first numbered element of the given kind at or after the first place (a
+        /// line, or a part of a row) that shows near.
         /// </summary>
         protected static void Touch(string near, string kind = "", string how = "tap", string text = "")
         {
-            var lines = Screen().Split('\n');
+            var lines = Screen().Split('\n').SelectMany(line => line.Split(" | ")).ToArray();
             int from = Array.FindIndex(lines, l => l.Contains(near));
             Assert.True(from >= 0, near + " is not on the screen:\n" + string.Join("\n", lines));
             var target = lines.Skip(from).Select(l => Regex.Match(l, @"\[(\d+)\] " + Regex.Escape(kind))).First(m => m.Success);

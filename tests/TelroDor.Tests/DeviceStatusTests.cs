@@ -91,12 +91,12 @@ namespace TelroDor.Tests
         public void J5_the_alarm_row_opens_the_alarm_tab_only_while_the_alarm_light_is_on()
         {
             Connect();
-            Touch("Alarm  (17)", "(tap)");
+            Touch("alarmoff.png", "(tap)");
             Assert.Contains("<1 Device status>", Screen());
 
             StandInLaser.Set("RFS", "10");
             WaitScreen("alarmon.png");
-            Touch("Alarm  (17)", "(tap)");
+            Touch("alarmon.png", "(tap)");
             Assert.Contains("<4 Alarm>", Screen());
         }
 
