@@ -1706,9 +1706,9 @@ namespace TelroDor.ViewModels
         private bool InitialComm()
         {
             this.Comm = new TcpAdapter();
+            this.Comm.CommAdapterError += this.Comm_CommAdapterError;
+            this.Comm.DataReceived += this.Comm_DataReceived;
             if (this.Comm.Open()){
-                this.Comm.CommAdapterError += this.Comm_CommAdapterError;
-                this.Comm.DataReceived += this.Comm_DataReceived;
                 return true;
             }
             else

@@ -1,0 +1,67 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using TelroDor.Models;
+using Xunit;
+
+namespace TelroDor.Tests
+{
+    /// <summary>
+    /// The test plays the remote-diagnosis server on 127.0.0.1.
+    /// </summary>
+    public class RemoteTests : AppTest
+    {
+        public RemoteTests(AppFixture fixture) : base(fixture)
+        {
+        }
+
+        private static string Ask(NetworkStream link, string command)
+        {
+            var bytes = Encoding.ASCII.GetBytes(command + "\r\n");
+            link.Write(bytes, 0, bytes.Length);
+            var answer = new byte[256];
+            link.ReadTimeout = 5000;
+            return Encoding.ASCII.GetString(answer, 0, link.Read(answer, 0, answer.Length));
+        }
+
+        [Fact]
+        public void J24_heartbeat_brings_the_link_whose_commands_reach_the_laser()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, TcpAdapter.ServerPort);
+            listener.Start();
+            try
+            {
+                using (var heartbeats = new UdpClient(new IPEndPoint(IPAddress.Loopback, UdpAdapter.BroadcastPort)))
+                {
+                    Connect();
+                    UdpReceiveResult beat;
+                    do
+                    {
+                        var receive = heartbeats.ReceiveAsync();
+                        Assert.True(receive.Wait(TimeSpan.FromSeconds(40)), "no heartbeat");
+                        beat = receive.Result;
+                    }
+                    while (!Encoding.UTF8.GetString(beat.Buffer).EndsWith(" " + SN + "\r\n"));
+                    var reply = Encoding.ASCII.GetBytes("Connect " + SN);
+                    heartbeats.Send(reply, reply.Length, beat.RemoteEndPoint);
+                }
+
+                var accept = listener.AcceptTcpClientAsync();
+                Assert.True(accept.Wait(TimeSpan.FromSeconds(10)), "the app did not connect");
+                using (var client = accept.Result)
+                {
+                    var link = client.GetStream();
+                    Assert.Equal(SN + "\r\n", Ask(link, "RSN"));
+                    Assert.Equal("50\r\n", Ask(link, "RCPR"));
+                    Assert.Equal("ERROR\r\n", Ask(link, "HELLO"));
+                }
+                WaitPrinted("Remote disconnection");
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+    }
+}
