@@ -121,6 +121,11 @@ namespace TelroDor.Phone
             {
                 Console.WriteLine("no such command or element");
             }
+            catch (Exception ex)
+            {
+                // What throws in the app's handler on this platform (the clipboard) ends the touch.
+                Console.WriteLine("[crash] " + ex.GetType().Name + ": " + ex.Message);
+            }
             return true;
         }
 

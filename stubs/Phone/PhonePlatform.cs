@@ -45,7 +45,7 @@ namespace TelroDor.Phone
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("[crash] " + ex);
+                    Console.WriteLine("[crash] " + ex.GetType().Name + ": " + ex.Message);
                 }
                 finally
                 {
