@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Plugin.BLE.StandIn;
 using TelroDor.Models;
 using TelroDor.Phone;
@@ -65,7 +66,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J18_live_loop_logs_the_identity_once_sends_one_record_then_the_ticked_readings()
+        public async Task J18_live_loop_logs_the_identity_once_sends_one_record_then_the_ticked_readings()
         {
             using (var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, UdpAdapter.BroadcastPort)))
             {
@@ -83,9 +84,8 @@ namespace TelroDor.Tests
                 string record = null;
                 while (record == null || !record.StartsWith("LaserLog"))
                 {
-                    var receive = server.ReceiveAsync();
-                    Assert.True(receive.Wait(TimeSpan.FromSeconds(5)), "no LaserLog record");
-                    record = Encoding.UTF8.GetString(receive.Result.Buffer);
+                    var received = await server.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5));
+                    record = Encoding.UTF8.GetString(received.Buffer);
                 }
                 Assert.Contains("$SN:" + SN + "$PN:FL-1000W$PCB:230$", record);
 

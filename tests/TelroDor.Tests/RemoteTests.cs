@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using TelroDor.Models;
 using Xunit;
 
@@ -26,7 +27,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J24_heartbeat_brings_the_link_whose_commands_reach_the_laser()
+        public async Task J24_heartbeat_brings_the_link_whose_commands_reach_the_laser()
         {
             var listener = new TcpListener(IPAddress.Loopback, TcpAdapter.ServerPort);
             listener.Start();
@@ -38,18 +39,14 @@ namespace TelroDor.Tests
                     UdpReceiveResult beat;
                     do
                     {
-                        var receive = heartbeats.ReceiveAsync();
-                        Assert.True(receive.Wait(TimeSpan.FromSeconds(40)), "no heartbeat");
-                        beat = receive.Result;
+                        beat = await heartbeats.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(40));
                     }
                     while (!Encoding.UTF8.GetString(beat.Buffer).EndsWith(" " + SN + "\r\n"));
                     var reply = Encoding.ASCII.GetBytes("Connect " + SN);
                     heartbeats.Send(reply, reply.Length, beat.RemoteEndPoint);
                 }
 
-                var accept = listener.AcceptTcpClientAsync();
-                Assert.True(accept.Wait(TimeSpan.FromSeconds(10)), "the app did not connect");
-                using (var client = accept.Result)
+                using (var client = await listener.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10)))
                 {
                     var link = client.GetStream();
                     Assert.Equal(SN + "\r\n", Ask(link, "RSN"));
