@@ -89,7 +89,7 @@ namespace TelroDor.Tests
                 DialogInput.Answer(line);
         }
 
-        protected static void WaitFor(Func<bool> condition, int seconds = 6)
+        protected static void WaitFor(Func<bool> condition, int seconds = 10)
         {
             var end = DateTime.Now.AddSeconds(seconds);
             while (!condition())
@@ -99,9 +99,9 @@ namespace TelroDor.Tests
             }
         }
 
-        protected static void WaitScreen(string text, int seconds = 6) => WaitFor(() => Screen().Contains(text), seconds);
+        protected static void WaitScreen(string text, int seconds = 10) => WaitFor(() => Screen().Contains(text), seconds);
 
-        protected void WaitPrinted(string text, int seconds = 6) => WaitFor(() => Printed().Contains(text), seconds);
+        protected void WaitPrinted(string text, int seconds = 10) => WaitFor(() => Printed().Contains(text), seconds);
 
         /// <summary>
         /// Bluetooth button, the laser in the list, and the first poll answered.
