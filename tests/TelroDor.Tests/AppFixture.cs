@@ -54,7 +54,7 @@ namespace TelroDor.Tests
         protected static string Logged() => AppFixture.Log.ToString();
 
         /// <summary>
-        /// What was printed since the test began (or since the last call of Since).
+        /// What was printed since the test began, or since the last Mark.
         /// </summary>
         protected string Printed() => Logged().Substring(mark);
 
