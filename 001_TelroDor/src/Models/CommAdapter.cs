@@ -1,4 +1,6 @@
+using System;
 using System.Text;
+using System.Threading;
 
 namespace TelroDor.Models
 {
@@ -49,6 +51,19 @@ namespace TelroDor.Models
                 System.Array.Copy(buffer, data, count);
             }
             this.DataReceived?.Invoke(this, data, count);
+        }
+
+        /// <summary>
+        /// Closes link if it is still the open one in field; true for the one caller that did so.
+        /// </summary>
+        protected static bool Drop<T>(ref T field, T link) where T : class, IDisposable
+        {
+            if (link == null || Interlocked.CompareExchange(ref field, null, link) != link)
+            {
+                return false;
+            }
+            link.Dispose();
+            return true;
         }
 
         protected void OnCommAdapterError(string errInfo)

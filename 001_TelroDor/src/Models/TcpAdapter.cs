@@ -57,7 +57,7 @@ namespace TelroDor.Models
 
         public override void Close()
         {
-            this.Drop(this.client);
+            Drop(ref this.client, this.client);
         }
 
         public override bool IsOpened()
@@ -78,24 +78,11 @@ namespace TelroDor.Models
             }
             catch (Exception ex)
             {
-                if (this.Drop(tcp))
+                if (Drop(ref this.client, tcp))
                 {
                     this.OnCommAdapterError(ex.Message);
                 }
             }
-        }
-
-        /// <summary>
-        /// Closes tcp if it is still the open link; true for the one caller that did so.
-        /// </summary>
-        private bool Drop(TcpClient tcp)
-        {
-            if (tcp == null || Interlocked.CompareExchange(ref this.client, null, tcp) != tcp)
-            {
-                return false;
-            }
-            tcp.Close();
-            return true;
         }
 
         private void ReadLoop(TcpClient tcp, NetworkStream stream)
@@ -108,14 +95,14 @@ namespace TelroDor.Models
                 {
                     this.OnDataReceived(buffer, count);
                 }
-                if (this.Drop(tcp))
+                if (Drop(ref this.client, tcp))
                 {
                     this.OnDataReceived(buffer, 0);
                 }
             }
             catch (Exception ex)
             {
-                if (this.Drop(tcp))
+                if (Drop(ref this.client, tcp))
                 {
                     this.OnCommAdapterError(ex.Message);
                 }

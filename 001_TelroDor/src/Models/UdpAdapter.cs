@@ -45,20 +45,7 @@ namespace TelroDor.Models
 
         public override void Close()
         {
-            this.Drop(this.client);
-        }
-
-        /// <summary>
-        /// Closes udp if it is still the open socket; true for the one caller that did so.
-        /// </summary>
-        private bool Drop(UdpClient udp)
-        {
-            if (udp == null || Interlocked.CompareExchange(ref this.client, null, udp) != udp)
-            {
-                return false;
-            }
-            udp.Close();
-            return true;
+            Drop(ref this.client, this.client);
         }
 
         public override bool IsOpened()
@@ -69,18 +56,12 @@ namespace TelroDor.Models
         /// <summary>
         /// Sends the text to BroadcastAddress:BroadcastPort, from the open socket if there is one.
         /// </summary>
-        public bool Broadcast(string text)
+        public void Broadcast(string text)
         {
-            byte[] data = Encoding.UTF8.GetBytes(text ?? "");
-            return this.Send(data, 0, data.Length);
+            this.WriteData(text);
         }
 
         public override void WriteData(byte[] data, int offset, int count)
-        {
-            this.Send(data, offset, count);
-        }
-
-        private bool Send(byte[] data, int offset, int count)
         {
             UdpClient udp = this.client;
             UdpClient temp = null;
@@ -93,11 +74,10 @@ namespace TelroDor.Models
                 }
                 IPEndPoint target = new IPEndPoint(IPAddress.Parse(BroadcastAddress), BroadcastPort);
                 udp.Client.SendTo(data, offset, count, SocketFlags.None, target);
-                return true;
             }
             catch (Exception)
             {
-                return false;
+                // A datagram that cannot go is left to the next one.
             }
             finally
             {
@@ -123,7 +103,7 @@ namespace TelroDor.Models
                 }
                 catch (Exception ex)
                 {
-                    if (this.Drop(udp))
+                    if (Drop(ref this.client, udp))
                     {
                         this.OnCommAdapterError(ex.Message);
                     }
