@@ -49,21 +49,11 @@ namespace Acr.UserDialogs
         public Task<bool> ConfirmAsync(string message, string title = null, string okText = null, string cancelText = null, CancellationToken? cancelToken = null)
         {
             string ok = okText ?? "OK";
-            string cancel = cancelText ?? "Cancel";
-            DialogInput.BeginAsking();
-            Console.Out.WriteLine("[confirm] " + Join(title, message) + " (" + ok + "/" + cancel + ")");
-            return Task.Run(() =>
+            return Ask("[confirm] ", title, message, ok, cancelText, cancelToken, answer => answer, answer =>
             {
-                string answer = DialogInput.TakeAnswer(cancelToken ?? CancellationToken.None);
-                if (answer == null || answer.Trim() == CancelAnswer)
-                {
-                    Console.Out.WriteLine("> " + CancelAnswer);
-                    return false;
-                }
-                Console.Out.WriteLine("> " + answer);
                 string text = answer.Trim();
                 return IsSame(text, "y") || IsSame(text, "yes") || IsSame(text, "ok") || IsSame(text, ok);
-            });
+            }, false);
         }
 
         /// <summary>
@@ -71,20 +61,30 @@ namespace Acr.UserDialogs
         /// </summary>
         public Task<PromptResult> PromptAsync(string message, string title = null, string okText = null, string cancelText = null, string placeholder = "", InputType inputType = InputType.Default, CancellationToken? cancelToken = null)
         {
-            string ok = okText ?? "OK";
-            string cancel = cancelText ?? "Cancel";
+            return Ask("[prompt] ", title, message, okText ?? "OK", cancelText, cancelToken,
+                answer => inputType == InputType.Password ? "***" : answer,
+                answer => new PromptResult(true, answer), new PromptResult(false, ""));
+        }
+
+        /// <summary>
+        /// Prints the question and, off the calling thread, takes the next input line: echoed, then
+        /// turned into the result, or the cancelled result for "!cancel".
+        /// </summary>
+        private static Task<T> Ask<T>(string kind, string title, string message, string ok, string cancelText, CancellationToken? cancelToken,
+            Func<string, string> echo, Func<string, T> result, T cancelled)
+        {
             DialogInput.BeginAsking();
-            Console.Out.WriteLine("[prompt] " + Join(title, message) + " (" + ok + "/" + cancel + ")");
+            Console.Out.WriteLine(kind + Join(title, message) + " (" + ok + "/" + (cancelText ?? "Cancel") + ")");
             return Task.Run(() =>
             {
                 string answer = DialogInput.TakeAnswer(cancelToken ?? CancellationToken.None);
                 if (answer == null || answer.Trim() == CancelAnswer)
                 {
                     Console.Out.WriteLine("> " + CancelAnswer);
-                    return new PromptResult(false, "");
+                    return cancelled;
                 }
-                Console.Out.WriteLine("> " + (inputType == InputType.Password ? "***" : answer));
-                return new PromptResult(true, answer);
+                Console.Out.WriteLine("> " + echo(answer));
+                return result(answer);
             });
         }
 
