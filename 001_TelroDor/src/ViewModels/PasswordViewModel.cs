@@ -57,22 +57,12 @@ namespace TelroDor.ViewModels
 
         public void SendPassword()
         {
-            if (string.IsNullOrEmpty(Password))
-            {
-                App.gUserDialogs.Toast("Password cannot be empty！", TimeSpan.FromSeconds(1));
-                return;
-            }
-            SendUnlock((isMainSecret ? "WPWD " : "WKEY ") + Password);
+            SendUnlock(isMainSecret ? "WPWD " : "WKEY ");
         }
 
         public void ReleaseTALM()
         {
-            if (string.IsNullOrEmpty(Password))
-            {
-                App.gUserDialogs.Toast("Password cannot be empty！", TimeSpan.FromSeconds(1));
-                return;
-            }
-            SendUnlock("WTALM " + Password);
+            SendUnlock("WTALM ");
         }
 
         /// <summary>
@@ -86,10 +76,17 @@ namespace TelroDor.ViewModels
         }
 
         /// <summary>
-        /// Sends an unlock command and shows the laser's verdict; OK leaves the page.
+        /// Sends the typed password after the command and shows the laser's verdict; OK leaves the
+        /// page. An empty password sends nothing.
         /// </summary>
-        private async void SendUnlock(string command)
+        private async void SendUnlock(string commandHead)
         {
+            if (string.IsNullOrEmpty(Password))
+            {
+                App.gUserDialogs.Toast("Password cannot be empty！", TimeSpan.FromSeconds(1));
+                return;
+            }
+            string command = commandHead + Password;
             string answer = null;
             MessagingCenter.Subscribe<BleComManager, ProtocolItem>(this, "UsefulInfo", (obj, item) =>
             {
