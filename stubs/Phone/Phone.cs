@@ -33,7 +33,7 @@ namespace TelroDor.Phone
                 if (args[i] == "--laser")
                     overrides.Add(args[i + 1]);
             }
-            Start(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TelroDor", "preferences.txt"), overrides);
+            Start(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "TelroDor", "preferences.txt"), overrides);
             Console.WriteLine("Commands: tab N, tap N, type N TEXT, pick N INDEX, pull N, back, bt off|on, home, wait SECONDS, quit");
             Console.WriteLine(Screen());
             string line;
