@@ -117,6 +117,8 @@ namespace TelroDor.Tests
             WaitPrinted("[error] ERROR: Laser not connected！");
             Do("back");
             Assert.DoesNotContain(SN, Screen());
+            Do("home");
+            Assert.DoesNotContain("Laser List", Screen());
 
             Connect();
             StandInRadio.SetOn(false);

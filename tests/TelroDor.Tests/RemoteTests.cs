@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using Plugin.BLE.StandIn;
 using TelroDor.Models;
 using Xunit;
 
@@ -35,11 +36,18 @@ namespace TelroDor.Tests
             {
                 using (var heartbeats = new UdpClient(new IPEndPoint(IPAddress.Loopback, UdpAdapter.BroadcastPort)))
                 {
+                    // A disconnect stops the heartbeat until the next laser's SN is known.
+                    Connect();
+                    Touch("bluetoothon.png");
+                    WaitScreen("bluetoothoff.png");
+                    var next = heartbeats.ReceiveAsync();
+                    Assert.False(next.Wait(TimeSpan.FromSeconds(33)), "a heartbeat while no laser is connected");
                     Connect();
                     UdpReceiveResult beat;
                     do
                     {
-                        beat = await heartbeats.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(40));
+                        beat = await next.WaitAsync(TimeSpan.FromSeconds(40));
+                        next = heartbeats.ReceiveAsync();
                     }
                     while (!Encoding.UTF8.GetString(beat.Buffer).EndsWith(" " + SN + "\r\n"));
                     var reply = Encoding.ASCII.GetBytes("Connect " + SN);
@@ -51,6 +59,9 @@ namespace TelroDor.Tests
                     var link = client.GetStream();
                     Assert.Equal(SN + "\r\n", Ask(link, "RSN"));
                     Assert.Equal("50\r\n", Ask(link, "RCPR"));
+                    // A command the laser leaves unanswered gets an empty line, not the last answer.
+                    StandInLaser.Set("RQ", "");
+                    Assert.Equal("\r\n", Ask(link, "RQ"));
                     Assert.Equal("ERROR\r\n", Ask(link, "HELLO"));
                 }
                 WaitPrinted("Remote disconnection");

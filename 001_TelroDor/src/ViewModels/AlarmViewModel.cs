@@ -405,10 +405,10 @@ namespace TelroDor.ViewModels
                         // appends to a fresh buffer.
                         strLOG = "";
                         // Relies on the RPCB reply having arrived within the 200 ms wait. A null
-                        // strPCB converts to 0; a value that is not a number throws, which the
-                        // catch below does not handle. Boards numbered below 225 get 3000 ms to
-                        // return the log, others get 800 ms.
-                        if (Convert.ToInt32(strPCB) < 225)
+                        // strPCB, or one that is not a number, counts as 0. Boards numbered below
+                        // 225 get 3000 ms to return the log, others get 800 ms.
+                        int.TryParse(strPCB, out int pcb);
+                        if (pcb < 225)
                         {
                             StrFreeCmd = "RFRAM";
                             SendFreeCmd(); Thread.Sleep(3000);
@@ -466,6 +466,12 @@ namespace TelroDor.ViewModels
                 {
                     break;
                 }
+            }
+            // The link can also drop after the check above, which ends the loop here instead.
+            if (!DeviceInfoViewModel.g_IsLaserConected)
+            {
+                LoopReading(false);
+                BtnName = "Live Status(ON)";
             }
         }
 

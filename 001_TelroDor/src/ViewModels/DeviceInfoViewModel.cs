@@ -86,7 +86,7 @@ namespace TelroDor.ViewModels
             }
             set
             {
-                if (this.sNNum != value)
+                if (this.sNNum != value && !string.IsNullOrEmpty(value))
                 {
                     this.HeartBeatBegin();
                 }
@@ -1647,6 +1647,8 @@ namespace TelroDor.ViewModels
         /// </summary>
         public void HeartBeatBegin()
         {
+            this.mBroadCastTimer?.Stop();
+            this.BoardCastComm?.Close();
             this.BoardCastComm = new UdpAdapter();
             this.BoardCastComm.CommAdapterError += this.BoardCastComm_CommAdapterError;
             this.BoardCastComm.DataReceived += this.BoardCastComm_DataReceived;
@@ -1705,6 +1707,7 @@ namespace TelroDor.ViewModels
 
         private bool InitialComm()
         {
+            this.Comm?.Close();
             this.Comm = new TcpAdapter();
             this.Comm.CommAdapterError += this.Comm_CommAdapterError;
             this.Comm.DataReceived += this.Comm_DataReceived;
@@ -1736,6 +1739,7 @@ namespace TelroDor.ViewModels
             }
             else if(result.StartsWith("R") || result.StartsWith("W") || result.StartsWith("O"))
             {                
+                this.FreeRespond = "";
                 this.DvM.SendFreeCmd(result, "Free");
                 Thread.Sleep(200);
                 this.SendStringToServer(this.FreeRespond + "\r\n");
@@ -1782,7 +1786,7 @@ namespace TelroDor.ViewModels
             if (this.IsLaserConnected)
             {
                 string Mode = "";
-                switch (Int32.Parse(RedlightStatus))
+                switch (Int32.TryParse(RedlightStatus, out int status) ? status : -1)
                 {
                     case 0:
                         Mode = "Default internal red light mode";

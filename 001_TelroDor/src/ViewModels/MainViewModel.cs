@@ -62,8 +62,11 @@ namespace TelroDor.ViewModels
 
         public void SleepApp()
         {
-            // Sleeping the app opens the device rather than closing it.
-            this.DeviceInfoVM.OpenDevice();
+            // Sleeping the app closes the laser link; OpenDevice disconnects a connected laser.
+            if (this.DeviceInfoVM.IsLaserConnected)
+            {
+                this.DeviceInfoVM.OpenDevice();
+            }
         }
     }
 }

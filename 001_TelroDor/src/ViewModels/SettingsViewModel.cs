@@ -504,7 +504,7 @@ namespace TelroDor.ViewModels
                 App.gUserDialogs.ErrorToast("ERROR", "Laser not connected！", TimeSpan.FromSeconds(2));
                 return;
             }
-            if (StrFreeCmd==null)
+            if (string.IsNullOrEmpty(StrFreeCmd))
             {
                 App.gUserDialogs.Toast("Command cannot be empty！", TimeSpan.FromSeconds(2));
                 return;
