@@ -73,7 +73,7 @@ namespace TelroDor.ViewModels
             get { return isLaserConnected; }
         }
 
-        bool isF = false;
+        bool isPowerInPercent = false;
         /// <summary>
         /// sn值
         /// </summary>
@@ -318,11 +318,11 @@ namespace TelroDor.ViewModels
             {
                 if (!productNum.Contains(value))
                 {                    
-                    isF = true;
+                    isPowerInPercent = true;
                 }
                 else
                 {
-                    isF = false;
+                    isPowerInPercent = false;
                 }
                 SetProperty(ref ratedPower, value);
             }
@@ -843,7 +843,7 @@ namespace TelroDor.ViewModels
             redlightStatus = "No Input";
             runningWaveNo = "No Input";
             redlightValue = "No Input";
-            isF = false;
+            isPowerInPercent = false;
             Title = "Device status";
             frequency = "2003";
             passwordTextColor = Color.White;
@@ -873,7 +873,7 @@ namespace TelroDor.ViewModels
             Xamarin.Forms.MessagingCenter.Send(this, "bleManager", this.DvM); // 将蓝牙管理器注入到ex_parameter命令
             this.mPollTimer = new System.Timers.Timer();
             this.mPollTimer.Interval = 2000;
-            this.mPollTimer.Elapsed += MPollTimer_ElapsedAsync; ;
+            this.mPollTimer.Elapsed += MPollTimer_ElapsedAsync;
             MessagingCenter.Subscribe<BleComManager, ProtocolItem>(
             this, "UsefulInfo", (obj, item) =>
              {                 
@@ -1167,7 +1167,7 @@ namespace TelroDor.ViewModels
                          rpRespond = item.value;
                          if (Regex.IsMatch(item.value, @"^[0-9]+$"))
                          {
-                             if (isF)
+                             if (isPowerInPercent)
                              {
                                  double p = double.Parse(item.value) / int.Parse(ratedPower) * 100;
                                 Power = p.ToString("F2") + "%";
@@ -1273,7 +1273,7 @@ namespace TelroDor.ViewModels
                          {
                              bTemPos[m] = false;
                          }
-                         rtamlRespond =item.value.Trim();
+                         rtposRespond =item.value.Trim();
                          if (Regex.IsMatch(item.value.Trim(), @"^((1|0)( ?))+$"))
                          {
                              string[] values = item.value.Trim().Split(' ');
@@ -1622,7 +1622,7 @@ namespace TelroDor.ViewModels
         private string rhumiRespond;
         private string rpRespond;
         private string rtRespond;
-        private string rtamlRespond;
+        private string rtposRespond;
         private string rfsRespond;
         private string rimodeRespond;
         private string ratimeRespond;
@@ -1634,7 +1634,7 @@ namespace TelroDor.ViewModels
             rhumiRespond = "";
             rpRespond = "";
             rtRespond = "";
-            rtamlRespond = "";
+            rtposRespond = "";
             rfsRespond = "";
             rimodeRespond = "";
             ratimeRespond = "";

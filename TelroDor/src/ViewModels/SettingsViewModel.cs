@@ -159,11 +159,11 @@ namespace TelroDor.ViewModels
                 WaveformNums.Add(i.ToString());
             // manager stays null until a "bleManager" message arrives. All send paths rely on it
             // having been set.
-            MessagingCenter.Subscribe<DeviceInfoViewModel, BleComManager>(this, "bleManager", ((obj, item) =>
+            MessagingCenter.Subscribe<DeviceInfoViewModel, BleComManager>(this, "bleManager", (obj, item) =>
             {
                 manager = item;
-            }));
-            MessagingCenter.Subscribe<BleComManager, ProtocolItem>(this, "UsefulInfo", ((obj, item) =>
+            });
+            MessagingCenter.Subscribe<BleComManager, ProtocolItem>(this, "UsefulInfo", (obj, item) =>
             {
                 var ProtocolPara = item.para;
                 // Error replies are dropped before any parsing, so the current values stay as they
@@ -223,13 +223,13 @@ namespace TelroDor.ViewModels
                         gDutyCycleMin = int.Parse(item.value);
                     }
                 }
-            }));
+            });
             // The connection state arrives from DeviceInfoViewModel. A false value also clears
             // every displayed parameter.
-            MessagingCenter.Subscribe<DeviceInfoViewModel, bool>(this, "LaserConected", ((obj, item) =>
+            MessagingCenter.Subscribe<DeviceInfoViewModel, bool>(this, "LaserConected", (obj, item) =>
             {
                 IsLaserConnected=item;
-            }));
+            });
         }
 
         public void PowerSetAsync()

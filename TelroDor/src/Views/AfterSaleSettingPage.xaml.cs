@@ -35,10 +35,9 @@ namespace TelroDor.Views
             var parent = (Parent as NavigationPage)
                             .RootPage.Parent.Parent as MainPage;
 
-            Color tempColor;
             // Hides the tab bar while this page is shown; OnDisappearing restores the App colours.
-            parent.SelectedTabColor = tempColor = parent.BarBackgroundColor = Color.Transparent;
-            parent.UnselectedTabColor = tempColor;
+            parent.SelectedTabColor = parent.BarBackgroundColor = Color.Transparent;
+            parent.UnselectedTabColor = Color.Transparent;
         }
 
         protected override void OnDisappearing()
@@ -88,19 +87,19 @@ namespace TelroDor.Views
             // Set before the call so the view model can tell a user toggle from the OneWay binding
             // resetting IsToggled.
             viewModel.isSwitchClik = true;
-            viewModel.SwitchInterAsync(e.Value, TelroDor.ViewModels.SettingType.Enable);
+            viewModel.SwitchInterAsync(e.Value, SettingType.Enable);
         }
 
         private void ModuleInter_Click(object sender, ToggledEventArgs e)
         {
             viewModel.isSwitchClik = true;
-            viewModel.SwitchInterAsync(e.Value, TelroDor.ViewModels.SettingType.Module);
+            viewModel.SwitchInterAsync(e.Value, SettingType.Module);
         }
 
         private void PowerInter_Click(object sender, ToggledEventArgs e)
         {
             viewModel.isSwitchClik = true;
-            viewModel.SwitchInterAsync(e.Value, TelroDor.ViewModels.SettingType.Power);
+            viewModel.SwitchInterAsync(e.Value, SettingType.Power);
         }
 
         private void ChangePassword_Click(object sender, System.EventArgs e)
