@@ -1,4 +1,4 @@
-// A stand-in for the server that commands the laser remotely (remote diagnosis, J24).
+// A stand-in for the server that commands the laser remotely (remote diagnosis).
 // It hears the app's UDP datagrams on 127.0.0.1 (heartbeats "...FiberLasers <SN>" and "LaserLog$SN:..."
 // records) and prints them, answers a heartbeat with "Connect <SN>", then takes the app's TCP link:
 // each line typed on stdin goes to the app as a command (CR LF appended) and the answers are printed.

@@ -17,7 +17,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J15_refresh_turns_the_next_fault_state_into_one_line()
+        public void Refresh_turns_the_next_fault_state_into_one_line()
         {
             Connect();
             Do("tab 4");
@@ -31,7 +31,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J16_reset_clears_the_lasers_faults()
+        public void Reset_clears_the_lasers_faults()
         {
             StandInLaser.Set("RFS", "10");
             Connect();
@@ -41,7 +41,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J17_free_command_logs_the_answer_and_checks_the_command()
+        public void Free_command_logs_the_answer_and_checks_the_command()
         {
             Do("tab 4");
             Touch("Send command");
@@ -66,7 +66,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public async Task J18_live_loop_logs_the_identity_once_sends_one_record_then_the_ticked_readings()
+        public async Task Live_loop_logs_the_identity_once_sends_one_record_then_the_ticked_readings()
         {
             using (var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, UdpAdapter.BroadcastPort)))
             {

@@ -10,7 +10,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J1_launch_shows_the_four_tabs()
+        public void Launch_shows_the_four_tabs()
         {
             var screen = Screen();
             Assert.Contains("<1 Device status>  2 Other status   3 I/O status   4 Alarm", screen);
@@ -18,7 +18,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J2_scan_lists_the_devices_in_range_and_bluetooth_off_gives_its_alert()
+        public void Scan_lists_the_devices_in_range_and_bluetooth_off_gives_its_alert()
         {
             Touch("bluetoothoff.png");
             WaitScreen("Headset");
@@ -34,7 +34,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J3_connect_fills_the_identity_and_polls_every_two_seconds()
+        public void Connect_fills_the_identity_and_polls_every_two_seconds()
         {
             Connect();
             var screen = Screen();
@@ -47,7 +47,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J3_a_device_that_is_not_a_laser_gives_an_error_and_the_list_stays()
+        public void A_device_that_is_not_a_laser_gives_an_error_and_the_list_stays()
         {
             Touch("bluetoothoff.png");
             WaitScreen("Headset");
@@ -59,7 +59,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J4_the_three_status_tabs_follow_the_laser()
+        public void The_three_status_tabs_follow_the_laser()
         {
             StandInLaser.Set("RLOCK", "12");
             StandInLaser.Set("RHUMI", "0 61");
@@ -88,7 +88,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J5_the_alarm_row_opens_the_alarm_tab_only_while_the_alarm_light_is_on()
+        public void The_alarm_row_opens_the_alarm_tab_only_while_the_alarm_light_is_on()
         {
             Connect();
             Touch("alarmoff.png", "(tap)");
@@ -101,7 +101,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J6_disconnect_by_button_background_and_bluetooth_off_clears_everything()
+        public void Disconnect_by_button_background_and_bluetooth_off_clears_everything()
         {
             Connect();
             Touch("bluetoothon.png");

@@ -18,7 +18,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J20_opened_by_tap_sends_the_password_and_shows_the_refusal()
+        public void Opened_by_tap_sends_the_password_and_shows_the_refusal()
         {
             OpenByTap();
             var screen = Screen();
@@ -38,7 +38,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J20_J22_a_temperature_lock_pushes_the_page_for_good_and_the_release_is_refused()
+        public void A_temperature_lock_pushes_the_page_for_good_and_the_release_is_refused()
         {
             Connect();
             StandInLaser.Set("RFS", "140");
@@ -58,7 +58,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J21_correct_time_sets_the_lasers_clock_to_the_phones()
+        public void Correct_time_sets_the_lasers_clock_to_the_phones()
         {
             Connect();
             Do("tab 4");

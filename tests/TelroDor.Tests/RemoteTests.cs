@@ -28,7 +28,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public async Task J24_heartbeat_brings_the_link_whose_commands_reach_the_laser()
+        public async Task Heartbeat_brings_the_link_whose_commands_reach_the_laser()
         {
             var listener = new TcpListener(IPAddress.Loopback, TcpAdapter.ServerPort);
             listener.Start();

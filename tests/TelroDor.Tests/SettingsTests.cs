@@ -19,7 +19,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J7_the_gate_takes_the_saved_password_offers_a_reset_and_asks_a_new_one_at_first_use()
+        public void The_gate_takes_the_saved_password_offers_a_reset_and_asks_a_new_one_at_first_use()
         {
             Touch("settings.png");
             WaitPrinted("[error] Error: Laser not connected！");
@@ -49,7 +49,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J8_modulation_frequency_and_duty_cycle_within_the_lasers_bounds()
+        public void Modulation_frequency_and_duty_cycle_within_the_lasers_bounds()
         {
             Connect();
             OpenSettings();
@@ -77,7 +77,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J9_power_mode_and_set_power_from_0_to_105()
+        public void Power_mode_and_set_power_from_0_to_105()
         {
             Connect();
             OpenSettings();
@@ -96,7 +96,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J10_enable_asks_a_sum_then_enables_and_disable_disables()
+        public void Enable_asks_a_sum_then_enables_and_disable_disables()
         {
             Connect();
             OpenSettings();
@@ -123,7 +123,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J11_typeface_changes_the_text_size_and_is_kept()
+        public void Typeface_changes_the_text_size_and_is_kept()
         {
             Connect();
             OpenSettings();
@@ -142,7 +142,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J12_a_changed_password_opens_the_gate_next_time()
+        public void A_changed_password_opens_the_gate_next_time()
         {
             Connect();
             OpenSettings();
@@ -159,7 +159,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J13_about_shows_the_licences_and_privacy()
+        public void About_shows_the_licences_and_privacy()
         {
             Connect();
             OpenSettings();
@@ -169,7 +169,7 @@ namespace TelroDor.Tests
         }
 
         [Fact]
-        public void J14_waveform_and_settings_command()
+        public void Waveform_and_settings_command()
         {
             Connect();
             OpenSettings();
